@@ -164,17 +164,6 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 	private DateTime last_hbeat_time;
 	private SubscribeTask subscr_task;
 
-	public class Candle
-	{
-		public DateTime time {get; set;}
-		public double open {get; set;}
-		public double high {get; set;}
-		public double low {get; set;}
-		public double close {get; set;}
-		public int volume {get; set;}
-		public bool complete {get; set;}
-	}
-
 	public class SubscribeTask
 	{
 		public SubscribeTask()

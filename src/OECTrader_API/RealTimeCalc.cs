@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using RestApi.DataTypes;
+using RestApi20.DataTypes;
 
 namespace OBNOVEX
 {
@@ -30,7 +30,7 @@ namespace OBNOVEX
 						prevBar = prevBarUpd.IsInited() ? prevBarUpd : curBar;
 						curBar = curBarUpd;
 				}
-				public OECRTData UpdateOnRealTime(string strContract, Price price)
+				public OECRTData UpdateOnRealTime(string strContract, Price_v2 price)
 				{
 						OECRTData dt = new OECRTData();
 						dt.m_ContractID = strContract;
@@ -65,13 +65,13 @@ namespace OBNOVEX
 						return dt;
 				}
 
-				private static double CalcTrade(Price price)
+				private static double CalcTrade(Price_v2 price)
 				{
 						return (price.tick.ask + price.tick.bid) / 2.0;
 				}
 		}
 
-		public class RealTimeCalcManager
+		public class RealTimeCalcManager20
 		{
 				//========================================
 				const int updateTimeout = 60;// s
@@ -83,7 +83,7 @@ namespace OBNOVEX
 				List<string> needUpdSymbols;
 				DateTime lastUpdTime;
 				//========================================
-				public RealTimeCalcManager()
+				public RealTimeCalcManager20()
 				{
 						realTimeCalcs = new Dictionary<string, RealTimeCalc>();
 						htReqIDs = new Dictionary<int, string>();
@@ -101,10 +101,10 @@ namespace OBNOVEX
 						return false; // already have
 				}
 
-				public OECRTData UpdateOnRealTime(string symbol, Price price)
+				public List<OECRTData> UpdateOnRealTime(string symbol, Price_v2 price)
 				{
 						this.OnSubscribe(symbol);
-						return realTimeCalcs[symbol].UpdateOnRealTime(symbol, price);
+						return new List<OECRTData> { realTimeCalcs[symbol].UpdateOnRealTime(symbol, price) };
 				}
 
 				public List<string> GetSymbols()
