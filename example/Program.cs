@@ -10,12 +10,13 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using OBNOVEX;
+using RestApi20;
 
 namespace ExampleHost
 {
     static class Program
     {
-        const string USAGE = "commands: connect [server 1|0] [password] [authday authminute] | accounts | profile | contract SYMBOL | contracts PATTERN|* | subscribe SYMBOL | unsubscribe SYMBOL | prices | statusline on|off | history tick|minute|day [ask|bid] SYMBOL FROM TO | buy|sell market|limit|stop SYMBOL QTY [PRICE] [ACCOUNT] [day|gtc|gtd [EXPIRY]] | modify ID QTY PRICE | cancel ID | replay all|orders|pnl | disconnect | quit   (a symbol with spaces goes in quotes; times as 2026-12-09T15:00, history in UTC, expiry local)";
+        const string USAGE = "commands: token TOKEN | connect [server 1|0] [password] [authday authminute] | accounts | profile | contract SYMBOL | contracts PATTERN|* | subscribe SYMBOL | unsubscribe SYMBOL | prices | statusline on|off | history tick|minute|day [ask|bid] SYMBOL FROM TO | buy|sell market|limit|stop SYMBOL QTY [PRICE] [ACCOUNT] [day|gtc|gtd [EXPIRY]] | modify ID QTY PRICE | cancel ID | replay all|orders|pnl | disconnect | quit   (a symbol with spaces goes in quotes; times as 2026-12-09T15:00, history in UTC, expiry local)";
         const double NO_VAL = 2147483648;
 
         static MELDADEX20_APIClass api = new MELDADEX20_APIClass();
@@ -163,6 +164,10 @@ namespace ExampleHost
             }
             switch (a[0].ToLower())
             {
+                case "token":
+                    // signs in without the form, as a platform with a stored sign-in would
+                    RestBase.SetAccessToken(a[1], true);
+                    break;
                 case "connect":
                     OECConnectParams cp = new OECConnectParams();
                     cp.m_Server = a.Length > 1 ? a[1] : "1";
