@@ -34,21 +34,19 @@ namespace OBNOVEX
             Controls.Add(m_TokenBox);
             ActiveControl = m_TokenBox;
 
-            Button okButton = new Button();
-            okButton.Name = "OK";
-            okButton.Text = "OK";
-            okButton.DialogResult = DialogResult.OK;
-            okButton.SetBounds(290, 130, 85, 28);
-            Controls.Add(okButton);
-            AcceptButton = okButton;
+            AcceptButton = AddButton("OK", DialogResult.OK, 290);
+            CancelButton = AddButton("Cancel", DialogResult.Cancel, 385);
+        }
 
-            Button cancelButton = new Button();
-            cancelButton.Name = "Cancel";
-            cancelButton.Text = "Cancel";
-            cancelButton.DialogResult = DialogResult.Cancel;
-            cancelButton.SetBounds(385, 130, 85, 28);
-            Controls.Add(cancelButton);
-            CancelButton = cancelButton;
+        private Button AddButton(string Text, DialogResult Result, int Left)
+        {
+            Button button = new Button();
+            button.Name = Text;
+            button.Text = Text;
+            button.DialogResult = Result;
+            button.SetBounds(Left, 130, 85, 28);
+            Controls.Add(button);
+            return button;
         }
 
         private void AddLabel(string Text, int Top)

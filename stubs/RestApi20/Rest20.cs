@@ -409,14 +409,9 @@ namespace RestApi20
                 Report(e);
                 return;
             }
-            lock (m_HTReqs)
+            if (!Answering(m_HTReqs, id, p))
             {
-                Pending q;
-                if (!m_HTReqs.TryGetValue(id, out q) || q != p)
-                {
-                    return;
-                }
-                m_HTReqs.Remove(id);
+                return;
             }
             callback(id, trade, askBid, EHistoryRequestStatus.ASYNC_DATA);
             callback(id, null, null, EHistoryRequestStatus.ASYNC_COMPLETED);
@@ -432,6 +427,20 @@ namespace RestApi20
             lock (m_HTReqs)
             {
                 m_HTReqs.Remove(id);
+            }
+        }
+
+        // true, and the request is answered, when it is still the pending one (not cancelled, forgotten or sent again)
+        private static bool Answering<K>(Dictionary<K, Pending> requests, K id, Pending p)
+        {
+            lock (requests)
+            {
+                Pending q;
+                if (!requests.TryGetValue(id, out q) || q != p)
+                {
+                    return false;
+                }
+                return requests.Remove(id);
             }
         }
 
@@ -500,14 +509,9 @@ namespace RestApi20
                 Report(e);
                 return;
             }
-            lock (m_AccountReqs)
+            if (!Answering(m_AccountReqs, id, p))
             {
-                Pending q;
-                if (!m_AccountReqs.TryGetValue(id, out q) || q != p)
-                {
-                    return;
-                }
-                m_AccountReqs.Remove(id);
+                return;
             }
             if (callbacks.account_details_callback != null)
             {
