@@ -131,13 +131,13 @@ namespace RestApi20
                 s_Recorded[r[0]].Add(t);
                 ticks.Add(t);
             }
-            double days = ticks.Count > 0 ? Math.Floor((DateTime.UtcNow - ticks.Max(t => t.time)).TotalDays) : 0;
+            double days = ticks.Count > 0 ? Math.Max(0, Math.Floor((DateTime.UtcNow - ticks.Max(t => t.time)).TotalDays)) : 0;
             s_Kept = new Dictionary<string, List<Tick>>();
             foreach (string name in s_Recorded.Keys)
             {
                 foreach (Tick t in s_Recorded[name])
                 {
-                    t.time = t.time.AddDays(Math.Max(0, days));
+                    t.time = t.time.AddDays(days);
                 }
                 s_Recorded[name].Sort((x, y) => x.time.CompareTo(y.time));
                 s_Kept[name] = new List<Tick>(s_Recorded[name]);
