@@ -242,6 +242,9 @@ namespace MELDADEX20.Tests
                 OECOrderStateEvent market = host.WaitForState(7001, OECOrderState.OrderCompleted);
                 Assert.Equal(1000, market.m_BaseData.m_FilledQuantity);
                 Assert.True(TestData.EurBids.Concat(new[] { 1.0950 }).Any(b => Near(b + 0.0002, market.m_BaseData.m_AvgPrice)), "fill at an ask " + market.m_BaseData.m_AvgPrice);
+                // not subscribed: filled at the ask of its last recorded tick
+                Assert.Equal(1, host.Api.PlaceOrder("AUD/USD", PluginHost.Order(7000, OECOrderType.MarketOrder, true, 1000)));
+                Assert.Equal(0.6507, host.WaitForState(7000, OECOrderState.OrderCompleted).m_BaseData.m_AvgPrice, 6);
 
                 WaitForTop(host);
                 Assert.Equal(1, host.Api.PlaceOrder("EUR/USD", PluginHost.Order(7002, OECOrderType.LimitOrder, true, 1000, 1.0999, OECOrderTIF.OrderDAY)));
@@ -291,23 +294,28 @@ namespace MELDADEX20.Tests
             }
         }
 
+        // USD/JPY in a USD account: the P/L arises in yen and reaches the account in dollars
         [Fact]
-        public void Positions_SizeAndPriceAfterFill_ZeroWithRealizedPLWhenClosed()
+        public void Positions_SizeAndPriceAfterFill_ZeroWithRealizedPLInTheAccountCurrencyWhenClosed()
         {
             using (PluginHost host = new PluginHost())
             {
                 host.Connect();
-                host.Subscribe("US SPX 500");
-                Assert.Equal(1, host.Api.PlaceOrder("US SPX 500", PluginHost.Order(9001, OECOrderType.MarketOrder, true, 10)));
+                host.Subscribe("USD/JPY");
+                Assert.Equal(1, host.Api.PlaceOrder("USD/JPY", PluginHost.Order(9001, OECOrderType.MarketOrder, true, 1000)));
                 double buy = host.WaitForState(9001, OECOrderState.OrderCompleted).m_BaseData.m_AvgPrice;
-                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "US SPX 500" && p.m_Size == 10 && Near(p.m_AvgOpenFillPrice, buy)), "the open position");
-                OECAvgPositionChangedEvent open = host.Positions.Last(p => p.m_Contract == "US SPX 500" && p.m_Size == 10);
+                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 1000 && Near(p.m_AvgOpenFillPrice, buy)), "the open position");
+                OECAvgPositionChangedEvent open = host.Positions.Last(p => p.m_Contract == "USD/JPY" && p.m_Size == 1000);
                 Assert.Equal(TestData.ACCOUNT, open.m_Account);
-                Assert.Equal("USD", open.m_Currency);
+                Assert.Equal("JPY", open.m_Currency);
+                host.Pump(1000);
+                double cash = host.Positions.Last(p => p.m_Account == TestData.ACCOUNT && (p.m_Flags & 4) != 0).m_AccountCash;
 
-                Assert.Equal(1, host.Api.PlaceOrder("US SPX 500", PluginHost.Order(9002, OECOrderType.MarketOrder, false, 10)));
+                Assert.Equal(1, host.Api.PlaceOrder("USD/JPY", PluginHost.Order(9002, OECOrderType.MarketOrder, false, 1000)));
                 double sell = host.WaitForState(9002, OECOrderState.OrderCompleted).m_BaseData.m_AvgPrice;
-                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "US SPX 500" && p.m_Size == 0 && Near(p.m_RealizedPL, (sell - buy) * 10)), "the closed position with its realized P/L");
+                double pl = Math.Round((sell - buy) * 1000 / sell, 4);
+                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl), "the closed position with its realized P/L in dollars");
+                host.WaitFor(() => Math.Round(host.Positions.Last(p => p.m_Account == TestData.ACCOUNT && (p.m_Flags & 4) != 0).m_AccountCash - cash, 4) == pl, "the cash changed by the realized P/L");
             }
         }
 

@@ -143,6 +143,10 @@ namespace RestApi20
                 s_Kept[name] = new List<Tick>(s_Recorded[name]);
             }
             s_Current = new Dictionary<string, Tick>();
+            foreach (string name in s_Recorded.Keys.Where(n => s_Recorded[n].Count > 0))
+            {
+                s_Current[name] = s_Recorded[name].Last();
+            }
             s_Accounts = accounts;
         }
 
@@ -183,14 +187,34 @@ namespace RestApi20
             throw new BrokerError(400, "Invalid value specified for 'instrument': " + name);
         }
 
-        private static double UnrealizedPL(string instrument, BrokerPosition p)
+        // an amount in the instrument's quote currency, in the account's currency at the mid price of the pair of the two
+        private static double ToAccountCurrency(BrokerAccount a, string instrument, double amount)
+        {
+            string quote = instrument.Substring(instrument.IndexOf('_') + 1);
+            Tick t;
+            if (quote == a.account.currency)
+            {
+                return amount;
+            }
+            if (s_Current.TryGetValue(a.account.currency + "_" + quote, out t))
+            {
+                return amount / ((t.bid + t.ask) / 2);
+            }
+            if (s_Current.TryGetValue(quote + "_" + a.account.currency, out t))
+            {
+                return amount * ((t.bid + t.ask) / 2);
+            }
+            return amount;
+        }
+
+        private static double UnrealizedPL(BrokerAccount a, string instrument, BrokerPosition p)
         {
             Tick t;
             if (p.units == 0 || !s_Current.TryGetValue(instrument, out t))
             {
                 return 0.0;
             }
-            return Math.Round(((p.units > 0 ? t.bid : t.ask) - p.averagePrice) * p.units, 4);
+            return Math.Round(ToAccountCurrency(a, instrument, ((p.units > 0 ? t.bid : t.ask) - p.averagePrice) * p.units), 4);
         }
 
         public static Account_v2 Snapshot(BrokerAccount a)
@@ -203,7 +227,7 @@ namespace RestApi20
             s.balance = a.account.balance;
             s.resettablePL = a.account.resettablePL;
             s.lastTransactionID = a.account.lastTransactionID;
-            s.unrealizedPL = a.positions.Sum(p => UnrealizedPL(p.Key, p.Value));
+            s.unrealizedPL = a.positions.Sum(p => UnrealizedPL(a, p.Key, p.Value));
             return s;
         }
 
@@ -221,7 +245,8 @@ namespace RestApi20
         public static List<Position_v2> Positions(string accountId)
         {
             var list = new List<Position_v2>();
-            foreach (var p in Account(accountId).positions)
+            BrokerAccount a = Account(accountId);
+            foreach (var p in a.positions)
             {
                 if (p.Value.units != 0)
                 {
@@ -232,7 +257,7 @@ namespace RestApi20
                     pos.instrument = p.Key;
                     pos.longP = p.Value.units > 0 ? side : null;
                     pos.shortP = p.Value.units < 0 ? side : null;
-                    pos.unrealizedPL = UnrealizedPL(p.Key, p.Value);
+                    pos.unrealizedPL = UnrealizedPL(a, p.Key, p.Value);
                     pos.resettablePL = p.Value.resettablePL;
                     list.Add(pos);
                 }
@@ -314,7 +339,7 @@ namespace RestApi20
             double pl = 0.0;
             if (p.units != 0 && Math.Sign(p.units) != Math.Sign(o.units))
             {
-                pl = Math.Round((fillPrice - p.averagePrice) * Math.Min(Math.Abs(p.units), Math.Abs(o.units)) * Math.Sign(p.units), 4);
+                pl = Math.Round(ToAccountCurrency(a, o.instrument, (fillPrice - p.averagePrice) * Math.Min(Math.Abs(p.units), Math.Abs(o.units)) * Math.Sign(p.units)), 4);
                 if (Math.Sign(units) == -Math.Sign(p.units))
                 {
                     p.averagePrice = fillPrice;
