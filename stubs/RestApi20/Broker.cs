@@ -133,6 +133,7 @@ namespace RestApi20
             }
             double days = ticks.Count > 0 ? Math.Max(0, Math.Floor((DateTime.UtcNow - ticks.Max(t => t.time)).TotalDays)) : 0;
             s_Kept = new Dictionary<string, List<Tick>>();
+            s_Current = new Dictionary<string, Tick>();
             foreach (string name in s_Recorded.Keys)
             {
                 foreach (Tick t in s_Recorded[name])
@@ -141,11 +142,10 @@ namespace RestApi20
                 }
                 s_Recorded[name].Sort((x, y) => x.time.CompareTo(y.time));
                 s_Kept[name] = new List<Tick>(s_Recorded[name]);
-            }
-            s_Current = new Dictionary<string, Tick>();
-            foreach (string name in s_Recorded.Keys.Where(n => s_Recorded[n].Count > 0))
-            {
-                s_Current[name] = s_Recorded[name].Last();
+                if (s_Recorded[name].Count > 0)
+                {
+                    s_Current[name] = s_Recorded[name].Last();
+                }
             }
             s_Accounts = accounts;
         }
