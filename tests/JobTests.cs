@@ -316,6 +316,9 @@ namespace MELDADEX20.Tests
                 double pl = Math.Round((sell - buy) * 1000 / sell, 4);
                 host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl), "the closed position with its realized P/L in dollars");
                 host.WaitFor(() => Math.Round(host.Positions.Last(p => p.m_Account == TestData.ACCOUNT && (p.m_Flags & 4) != 0).m_AccountCash - cash, 4) == pl, "the cash changed by the realized P/L");
+                host.Positions.Clear();
+                Assert.Equal(1, host.Api.StartReplay(OECReplayType.ReplayType_PnL));
+                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl), "the closed position again on replay");
             }
         }
 

@@ -242,25 +242,23 @@ namespace RestApi20
             return new List<Instrument_v2>(s_Instruments);
         }
 
+        // every instrument that has had a position, closed ones with units 0 and their realized P/L, as the service lists them
         public static List<Position_v2> Positions(string accountId)
         {
             var list = new List<Position_v2>();
             BrokerAccount a = Account(accountId);
             foreach (var p in a.positions)
             {
-                if (p.Value.units != 0)
-                {
-                    PositionSide_v2 side = new PositionSide_v2();
-                    side.units = p.Value.units;
-                    side.averagePrice = p.Value.averagePrice;
-                    Position_v2 pos = new Position_v2();
-                    pos.instrument = p.Key;
-                    pos.longP = p.Value.units > 0 ? side : null;
-                    pos.shortP = p.Value.units < 0 ? side : null;
-                    pos.unrealizedPL = UnrealizedPL(a, p.Key, p.Value);
-                    pos.resettablePL = p.Value.resettablePL;
-                    list.Add(pos);
-                }
+                PositionSide_v2 side = new PositionSide_v2();
+                side.units = p.Value.units;
+                side.averagePrice = p.Value.averagePrice;
+                Position_v2 pos = new Position_v2();
+                pos.instrument = p.Key;
+                pos.longP = p.Value.units > 0 ? side : null;
+                pos.shortP = p.Value.units < 0 ? side : null;
+                pos.unrealizedPL = UnrealizedPL(a, p.Key, p.Value);
+                pos.resettablePL = p.Value.resettablePL;
+                list.Add(pos);
             }
             return list;
         }
