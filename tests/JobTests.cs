@@ -314,11 +314,12 @@ namespace MELDADEX20.Tests
                 Assert.Equal(1, host.Api.PlaceOrder("USD/JPY", PluginHost.Order(9002, OECOrderType.MarketOrder, false, 1000)));
                 double sell = host.WaitForState(9002, OECOrderState.OrderCompleted).m_BaseData.m_AvgPrice;
                 double pl = Math.Round((sell - buy) * 1000 / sell, 4);
-                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl), "the closed position with its realized P/L in dollars");
+                Func<bool> closed = () => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl);
+                host.WaitFor(closed, "the closed position with its realized P/L in dollars");
                 host.WaitFor(() => Math.Round(host.Positions.Last(p => p.m_Account == TestData.ACCOUNT && (p.m_Flags & 4) != 0).m_AccountCash - cash, 4) == pl, "the cash changed by the realized P/L");
                 host.Positions.Clear();
                 Assert.Equal(1, host.Api.StartReplay(OECReplayType.ReplayType_PnL));
-                host.WaitFor(() => host.Positions.Any(p => p.m_Contract == "USD/JPY" && p.m_Size == 0 && Math.Round(p.m_RealizedPL, 4) == pl), "the closed position again on replay");
+                host.WaitFor(closed, "the closed position again on replay");
             }
         }
 
