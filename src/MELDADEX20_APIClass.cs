@@ -492,9 +492,11 @@ namespace OBNOVEX
 
             try
             {
-                RegistryKey RK = Registry.CurrentUser.OpenSubKey("Software", true);
-                RegistryKey RKF = RK.OpenSubKey("IxteTo\\BugSlayer");
-                LogPath = (string)RKF.GetValue("BugSlayer\\Log Directory");
+                using (RegistryKey RK = Registry.CurrentUser.OpenSubKey("Software", true))
+                using (RegistryKey RKF = RK.OpenSubKey("IxteTo\\BugSlayer"))
+                {
+                    LogPath = (string)RKF.GetValue("BugSlayer\\Log Directory");
+                }
             }
             catch (Exception) { }
 
@@ -520,7 +522,7 @@ namespace OBNOVEX
             EnsurePathExists(FullPath);
 
             String CurTime = DateTime.UtcNow.ToString("MMddyyyy HH_mm_ss");
-            String FileName = FullPath + @"\" + Name + "_" + CurTime + ".log";
+            String FileName = FullPath + @"\" + Name + "_" + CurTime + (0 == i ? "" : "_" + i) + ".log";
             return FileName;
         }
 
@@ -3150,7 +3152,7 @@ namespace OBNOVEX
                 order_type = OECOrderType.StopOrder;
                 return true;
             }
-            if (trans_type == "LIMIT_ORDER" || trans_type == "MARKET_IF_TOUCHED_ORDER" || trans_type == "TAKE_PROFIT_ORDER_ORDER")
+            if (trans_type == "LIMIT_ORDER" || trans_type == "MARKET_IF_TOUCHED_ORDER" || trans_type == "TAKE_PROFIT_ORDER")
             {
                 order_type = OECOrderType.LimitOrder;
                 return true;
@@ -3643,6 +3645,11 @@ namespace OBNOVEX
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Log("UnInitialize Finish");
+            if (m_LogFile != null)
+            {
+                m_LogFile.Close();
+                m_LogFile = null;
+            }
             return 1;
         }
 
@@ -3668,6 +3675,7 @@ namespace OBNOVEX
             UpdateHeartbeatTime();
             if (m_RTTimer != null)
             {
+                m_RTTimer.Tick -= new EventHandler(OnTimedEvent);
                 m_RTTimer.Tick += new EventHandler(OnTimedEvent);
                 m_RTTimer.Enabled = true;
             }
@@ -3927,6 +3935,7 @@ namespace OBNOVEX
 			wnf.ShowDialog();
             String authCode = "";
             bool bAccessToken = wnf.GetAccessToken(ref authCode);
+            wnf.Dispose();
 			if (!bAccessToken)
 			{
                 return false;
@@ -3997,7 +4006,7 @@ namespace OBNOVEX
 
         private int IsConnected()
         {
-            if (instr_list == null)
+            if (instr_list == null || acc_list == null)
             {
                 return RES_FAIL;
             }
