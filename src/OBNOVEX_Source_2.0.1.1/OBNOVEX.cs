@@ -236,6 +236,8 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 				else
 					return bar.close;
 			case 2:
+				if((bar.open == bar.low || bar.close == bar.low) && bar.open != bar.high && bar.close != bar.high)
+					return bar.close;
 				if(bar.open != bar.high && bar.close != bar.high)
 					return bar.high;
 				return bar.close;
@@ -480,7 +482,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 		{
 			if(transactions.Count > 0)
 			{
-				Log("UpdateOrderEvents Start id= " + (int)LastTrans[account] + 1);
+				Log("UpdateOrderEvents Start id= " + ((int)LastTrans[account] + 1));
 				int last_trans_id = transactions[0].id;
 				Log("UpdateOrderEvents: last_trans_id= " + last_trans_id + " size= " + transactions.Count);
 				transactions.Reverse();
@@ -553,6 +555,11 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 		GC.Collect();
 		GC.WaitForPendingFinalizers();
 		Log("UnInitialize Finish");
+		if(m_LogFile != null)
+		{
+			m_LogFile.Close();
+			m_LogFile = null;
+		}
 		return RES_OK;
 	}
 
@@ -667,7 +674,8 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 			}
 		}
 		accEvent.m_AccountNetLiq = accEvent.m_AccountCash + accEvent.m_AccountOpenPL;
-		OnAvgPositionChanged(accEvent);
+		if(PrevAccounts.ContainsKey(account))
+			OnAvgPositionChanged(accEvent);
 	}
 
 	private void UpdatePrevPositions()
@@ -1191,7 +1199,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 				te_set = RestApi.Rest.GetTransactionListFromID(a.accountId, (int)LastTrans[a.accountId] + 1);
 				if(te_set.Count > 0)
 				{
-					Log("UpdateOrderEvents Start id= " + (int)LastTrans[a.accountId] + 1);
+					Log("UpdateOrderEvents Start id= " + ((int)LastTrans[a.accountId] + 1));
 					int last_trans_id = te_set[0].id;
 					Log("UpdateOrderEvents: last_trans_id= " + last_trans_id + " size= " + te_set.Count);
 					te_set.Reverse();
@@ -1286,6 +1294,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 		rest_api.UnadviseAccounts();
 		if(m_RTTimer != null)
 		{
+			m_RTTimer.Tick -= new System.EventHandler(this.OnTimedEvent);
 			m_RTTimer.Tick += new System.EventHandler(this.OnTimedEvent);
 			m_RTTimer.Enabled = true;
 		}
@@ -1300,6 +1309,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 				form.ShowDialog();
 				string auth_key = "";
 				bool getres = form.GetAccessToken(ref auth_key);
+				form.Dispose();
 				if(!getres)
 				{
 					bConnecting = false;
@@ -1787,6 +1797,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 					if(GetContrData(instr, ref rContractData))
 					{
 						OnContractData(rContractData);
+						res = RES_OK;
 					}
 				}
 			}
@@ -2341,7 +2352,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 		{
 			dt = dt.AddDays(20);
 		}
-		else if(1899 != OrderParams.m_AddParams.m_Expiry.Year && OECOrderTIF.OrderGTD != OrderParams.m_AddParams.m_Flags)
+		else if(1899 != OrderParams.m_AddParams.m_Expiry.Year && OECOrderTIF.OrderGTD == OrderParams.m_AddParams.m_Flags)
 		{
 			if(OrderParams.m_AddParams.m_Expiry > DateTime.Now)
 			{
@@ -2432,6 +2443,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 	{	
 		bConnecting = false;
 		bAccountListRequested = false;
+		last_hbeat_time = new DateTime();
 		if(m_RTTimer != null) {
 			m_RTTimer.Enabled = false;
 			m_RTTimer.Tick -= new System.EventHandler(this.OnTimedEvent);
@@ -2573,7 +2585,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
 
 	int IsConnected()
 	{
-		return (acc_list.Count > 0 && instr_list.Count > 0 ? RES_OK : RES_FAIL);
+		return (null != acc_list && acc_list.Count > 0 && instr_list.Count > 0 ? RES_OK : RES_FAIL);
 	}
 
 	public int StartReplay(OECReplayType ReplayType)
@@ -2956,9 +2968,11 @@ public sealed class OBNOVEXClass : ITS_APIInterface
         String sLogDir = null;
         try
         {
-            RegistryKey local = Registry.CurrentUser.OpenSubKey("Software", true);
-            RegistryKey SubKey = local.OpenSubKey("TS Support\\BugSlayer");
-            sLogDir = (String)SubKey.GetValue("BugSlayer\\Log Directory");
+            using(RegistryKey local = Registry.CurrentUser.OpenSubKey("Software", true))
+            using(RegistryKey SubKey = local.OpenSubKey("TS Support\\BugSlayer"))
+            {
+                sLogDir = (String)SubKey.GetValue("BugSlayer\\Log Directory");
+            }
         }
         catch(Exception /*e*/) {}
         String s_myDLL_After_ProgramFiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
@@ -2974,7 +2988,7 @@ public sealed class OBNOVEXClass : ITS_APIInterface
         EnsurePathExists(sLogDir);
         DateTime utcdt = DateTime.UtcNow;
         String sDateTime = utcdt.ToString("MMddyyyy HH_mm_ss");
-        String s = sLogDir + @"\" + Name + "_" + sDateTime + ".log";
+        String s = sLogDir + @"\" + Name + "_" + sDateTime + (0 == i ? "" : "_" + i) + ".log";
         return s;
     }
 
