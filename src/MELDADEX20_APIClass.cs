@@ -1090,13 +1090,13 @@ namespace OBNOVEX
                     HistoryRequestParams.m_Type == OECHistoryType.AskTickHistory ||
                     HistoryRequestParams.m_Type == OECHistoryType.BidTickHistory)
                 {
-                    var oBarData = GetTicksData(ref ht);
-                    OnTicksReceived(info, oBarData);
+                    var oTickData = GetTicksData(ref ht);
+                    OnTicksReceived(info, oTickData);
                 }
                 else
                 {
-                    var oTickData = GetBarsData(ref ht);
-                    OnBarsReceived(info, oTickData);
+                    var oBarData = GetBarsData(ref ht);
+                    OnBarsReceived(info, oBarData);
                 }
                 HTReqs.Remove(id);
                 StartedHTReqs.Remove(id);
@@ -1561,24 +1561,24 @@ namespace OBNOVEX
             int iNum = 0;
             foreach (Candle b in ht)
                 iNum += GetSecBarTickCount(b);
-            var oBarData = new OECTickData();
-            oBarData.m_Time = new System.DateTime[iNum];
-            oBarData.m_Price = new double[iNum];
-            oBarData.m_Size = new int[iNum];
-            oBarData.m_Type = new int[iNum];
+            var oTickData = new OECTickData();
+            oTickData.m_Time = new System.DateTime[iNum];
+            oTickData.m_Price = new double[iNum];
+            oTickData.m_Size = new int[iNum];
+            oTickData.m_Type = new int[iNum];
             int i = 0;
             foreach (Candle b in ht)
             {
                 int num_tick = GetSecBarTickCount(b);
                 for (int j = 0; j < num_tick; j++)
                 {
-                    oBarData.m_Time[i] = b.time;
-                    oBarData.m_Size[i] = 0;
-                    oBarData.m_Price[i] = GetSecBarPrice(b, j);
+                    oTickData.m_Time[i] = b.time;
+                    oTickData.m_Size[i] = 0;
+                    oTickData.m_Price[i] = GetSecBarPrice(b, j);
                     i++;
                 }
             }
-            return oBarData;
+            return oTickData;
         }
 
         private static OECBarData GetBarsData(ref List<Candle> ht)
@@ -1686,44 +1686,44 @@ namespace OBNOVEX
         }
         private static string GetCandleFmt(OECHistoryType HTType)
         {
-            string sGranularity = "";
+            string sCandleFmt = "";
 
             switch (HTType)
             {
                 case OECHistoryType.TickHistory:
                 case OECHistoryType.MinuteHistory:
                 case OECHistoryType.DayHistory:
-                    sGranularity = "midpoint";
+                    sCandleFmt = "midpoint";
                     break;
                 default:
-                    sGranularity = "bidask";
+                    sCandleFmt = "bidask";
                     break;
             }
-            return sGranularity;
+            return sCandleFmt;
         }
         private static string GetCandleFmt2(OECHistoryType HTType)
         {
-            string sGranularity = "";
+            string sCandleFmt = "";
 
             switch (HTType)
             {
                 case OECHistoryType.AskTickHistory:
                 case OECHistoryType.AskMinuteHistory:
                 case OECHistoryType.AskDayHistory:
-                    sGranularity = "AB";
+                    sCandleFmt = "AB";
                     break;
                 case OECHistoryType.BidTickHistory:
                 case OECHistoryType.BidMinuteHistory:
                 case OECHistoryType.BidDayHistory:
-                    sGranularity = "AB";
+                    sCandleFmt = "AB";
                     break;
                 case OECHistoryType.TickHistory:
                 case OECHistoryType.MinuteHistory:
                 case OECHistoryType.DayHistory:
-                    sGranularity = "M";
+                    sCandleFmt = "M";
                     break;
             }
-            return sGranularity;
+            return sCandleFmt;
         }
 
         private void StartHTReqs()
@@ -2364,16 +2364,16 @@ namespace OBNOVEX
             }
             else
             {
-                string picth = MinTick.ToString();
-                int index_num_dig = picth.IndexOf("E-");
+                string sMinTick = MinTick.ToString();
+                int index_num_dig = sMinTick.IndexOf("E-");
                 int iNumDigits = 1;
                 if (-1 != index_num_dig)
                 {
-                    iNumDigits = int.Parse(picth.Substring(index_num_dig + 2));
+                    iNumDigits = int.Parse(sMinTick.Substring(index_num_dig + 2));
                 }
                 else
                 {
-                    iNumDigits = picth.Length - 2;
+                    iNumDigits = sMinTick.Length - 2;
                 }
                 return iNumDigits;
             }
@@ -3377,24 +3377,24 @@ namespace OBNOVEX
         {
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent err = new OECOrderStateEvent();
-            err = GetOrderState(accountID, order);
+            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
+            StateEvent = GetOrderState(accountID, order);
 
             UpdateLastOrderStateTime(order);
 
-            err.m_OrderState = NewOrderState;
-            err.m_OldOrderState = OldOrderState;
-            err.m_Text = sText;
+            StateEvent.m_OrderState = NewOrderState;
+            StateEvent.m_OldOrderState = OldOrderState;
+            StateEvent.m_Text = sText;
 
-            LogOrderEvent(order, "OnNewOrderState", "IntOrderID= " + err.m_BaseData.m_IntOrderID + " NewState= " + NewOrderState + " OldOrderState= " + OldOrderState + " Text= " + err.m_Text);
+            LogOrderEvent(order, "OnNewOrderState", "IntOrderID= " + StateEvent.m_BaseData.m_IntOrderID + " NewState= " + NewOrderState + " OldOrderState= " + OldOrderState + " Text= " + StateEvent.m_Text);
             if ((OECOrderState.OrderWorking == NewOrderState) && (OECOrderState.OrderAccepted == OldOrderState))
             {
                 return;
             }
-            if (!IsNoChangesState(err.m_BaseData.m_IntOrderID, ref err) || !bCheckChanges)
+            if (!IsNoChangesState(StateEvent.m_BaseData.m_IntOrderID, ref StateEvent) || !bCheckChanges)
             {
-                LastOrderStates[err.m_BaseData.m_IntOrderID] = err;
-                OnOrderState(err);
+                LastOrderStates[StateEvent.m_BaseData.m_IntOrderID] = StateEvent;
+                OnOrderState(StateEvent);
             }
         }
 
@@ -3402,29 +3402,29 @@ namespace OBNOVEX
         {
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent err = new OECOrderStateEvent();
-            err = GetOrderState(OrderParams, order);
-            if (OECOrderState.OrderSent == err.m_OrderState)
+            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
+            StateEvent = GetOrderState(OrderParams, order);
+            if (OECOrderState.OrderSent == StateEvent.m_OrderState)
             {
-                err.m_OrderState = (OECOrderType.LimitOrder == err.m_BaseData.m_Type) ? OECOrderState.OrderAccepted : OECOrderState.OrderSent;
+                StateEvent.m_OrderState = (OECOrderType.LimitOrder == StateEvent.m_BaseData.m_Type) ? OECOrderState.OrderAccepted : OECOrderState.OrderSent;
             }
-            err.m_OldOrderState = OECOrderState.OrderUnknown;
-            err.m_Text = "";
+            StateEvent.m_OldOrderState = OECOrderState.OrderUnknown;
+            StateEvent.m_Text = "";
 
-            err.m_BaseData.m_IntOrderID = OrderParams.m_IntOrderID;
-            SOrderInfo ord_info = GetOrderInfoByBrokerID(err.m_BaseData.m_BrokerOrderID, "" + accountID);
+            StateEvent.m_BaseData.m_IntOrderID = OrderParams.m_IntOrderID;
+            SOrderInfo ord_info = GetOrderInfoByBrokerID(StateEvent.m_BaseData.m_BrokerOrderID, "" + accountID);
             if (ord_info.IsInitailized())
             {
-                err.m_BaseData.m_IntOrderID = ord_info.m_OrderParams.m_IntOrderID;
+                StateEvent.m_BaseData.m_IntOrderID = ord_info.m_OrderParams.m_IntOrderID;
             }
-            if (!IsNoChangesState(err.m_BaseData.m_IntOrderID, ref err))
+            if (!IsNoChangesState(StateEvent.m_BaseData.m_IntOrderID, ref StateEvent))
             {
-                LastOrderStates[err.m_BaseData.m_IntOrderID] = err;
+                LastOrderStates[StateEvent.m_BaseData.m_IntOrderID] = StateEvent;
                 if (order != null)
                 {
-                    LogOrderEvent(order, "OnNewOrderStateOnPlace", "IntOrderID= " + err.m_BaseData.m_IntOrderID);
+                    LogOrderEvent(order, "OnNewOrderStateOnPlace", "IntOrderID= " + StateEvent.m_BaseData.m_IntOrderID);
                 }
-                OnOrderState(err);
+                OnOrderState(StateEvent);
             }
         }
 
@@ -3444,44 +3444,44 @@ namespace OBNOVEX
             }
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent err = new OECOrderStateEvent();
-            err = GetOrderState(tr);
+            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
+            StateEvent = GetOrderState(tr);
 
-            if (err.m_BaseData.m_FilledQuantity < err.m_BaseData.m_TotalQuantity && err.m_BaseData.m_FilledQuantity > 0)
+            if (StateEvent.m_BaseData.m_FilledQuantity < StateEvent.m_BaseData.m_TotalQuantity && StateEvent.m_BaseData.m_FilledQuantity > 0)
             {
-                err.m_OrderState = OECOrderState.OrderWorking;
-                if (LastOrderStates.ContainsKey(err.m_BaseData.m_IntOrderID))
+                StateEvent.m_OrderState = OECOrderState.OrderWorking;
+                if (LastOrderStates.ContainsKey(StateEvent.m_BaseData.m_IntOrderID))
                 {
-                    var prev = (OECOrderStateEvent)LastOrderStates[err.m_BaseData.m_IntOrderID];
+                    var prev = (OECOrderStateEvent)LastOrderStates[StateEvent.m_BaseData.m_IntOrderID];
                     if (prev.m_BaseData.m_FilledQuantity >= prev.m_BaseData.m_TotalQuantity)
                     {
                         return false;
                     }
-                    err.m_BaseData.m_AvgPrice = (err.m_BaseData.m_AvgPrice * err.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_AvgPrice * prev.m_BaseData.m_FilledQuantity) / (err.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_FilledQuantity);
-                    err.m_BaseData.m_FilledQuantity = Math.Min(err.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_FilledQuantity, err.m_BaseData.m_TotalQuantity);
-                    if (err.m_BaseData.m_FilledQuantity >= err.m_BaseData.m_TotalQuantity)
+                    StateEvent.m_BaseData.m_AvgPrice = (StateEvent.m_BaseData.m_AvgPrice * StateEvent.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_AvgPrice * prev.m_BaseData.m_FilledQuantity) / (StateEvent.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_FilledQuantity);
+                    StateEvent.m_BaseData.m_FilledQuantity = Math.Min(StateEvent.m_BaseData.m_FilledQuantity + prev.m_BaseData.m_FilledQuantity, StateEvent.m_BaseData.m_TotalQuantity);
+                    if (StateEvent.m_BaseData.m_FilledQuantity >= StateEvent.m_BaseData.m_TotalQuantity)
                     {
-                        err.m_OrderState = OECOrderState.OrderCompleted;
+                        StateEvent.m_OrderState = OECOrderState.OrderCompleted;
                     }
-                    Log("NEW_FILL: ID= " + err.m_BaseData.m_IntOrderID + " AVG_PRICE= " + err.m_BaseData.m_AvgPrice + " FILLED_QTY= " + err.m_BaseData.m_FilledQuantity + " TOTAL_QTY= " + err.m_BaseData.m_TotalQuantity + " STATE= " + err.m_OrderState);
+                    Log("NEW_FILL: ID= " + StateEvent.m_BaseData.m_IntOrderID + " AVG_PRICE= " + StateEvent.m_BaseData.m_AvgPrice + " FILLED_QTY= " + StateEvent.m_BaseData.m_FilledQuantity + " TOTAL_QTY= " + StateEvent.m_BaseData.m_TotalQuantity + " STATE= " + StateEvent.m_OrderState);
                 }
             }
 
-            if (0 == err.m_BaseData.m_IntOrderID)
+            if (0 == StateEvent.m_BaseData.m_IntOrderID)
             {
                 if (!IsBrokerOrderID(tr.GetID(), "" + Account_v2.GetAccountIDByName(tr.accountID)))
                 {
                     NeedUpdateOrder(Account_v2.GetAccountIDByName(tr.accountID), tr.GetID());
                 }
             }
-            else if (!IsNoChangesState(err.m_BaseData.m_IntOrderID, ref err) && !tr.IsReplacing() && 0 != err.m_BaseData.m_BrokerOrderID && err.m_BaseData.m_Contract.Length > 0)
+            else if (!IsNoChangesState(StateEvent.m_BaseData.m_IntOrderID, ref StateEvent) && !tr.IsReplacing() && 0 != StateEvent.m_BaseData.m_BrokerOrderID && StateEvent.m_BaseData.m_Contract.Length > 0)
             {
-                LogOrderEvent(tr, "OnNewOrderState", "IntOrderID= " + err.m_BaseData.m_IntOrderID);
-                LastOrderStates[err.m_BaseData.m_IntOrderID] = err;
+                LogOrderEvent(tr, "OnNewOrderState", "IntOrderID= " + StateEvent.m_BaseData.m_IntOrderID);
+                LastOrderStates[StateEvent.m_BaseData.m_IntOrderID] = StateEvent;
 
-                AddOrderOnEvent(err);
+                AddOrderOnEvent(StateEvent);
 
-                OnOrderState(err);
+                OnOrderState(StateEvent);
                 bSend = true;
             }
             return bSend;
@@ -4351,7 +4351,7 @@ namespace OBNOVEX
             if (m_RTTimer == null)
             {
                 m_RTTimer = new System.Windows.Forms.Timer();
-                m_RTTimer.Interval = MAX_REQ_TRANS_COUNT; //msec 
+                m_RTTimer.Interval = 50; //msec 
                 SubscribeEvents();
             }
             System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
