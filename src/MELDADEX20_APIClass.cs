@@ -596,7 +596,7 @@ namespace OBNOVEX
                 ContractData.m_ExpDate = DateTime.Today;
                 ContractData.m_Exchange = GetExchange(c);
                 ContractData.m_PriceScale = Math.Abs(c.pipLocation) + 1;
-                ContractData.m_TickSize = 1.0 / Math.Pow(10.0, (double)ContractData.m_PriceScale);
+                ContractData.m_TickSize = 1.0 / Math.Pow(10.0, ContractData.m_PriceScale);
                 ContractData.m_ContrSize = 1.0;
                 ContractData.m_Strike = 0;
                 ContractData.m_bPut = false;
@@ -962,8 +962,7 @@ namespace OBNOVEX
                     {
                         ContrRealizedPL[t.instrument] = new TransPLInfo(0.0);
                     }
-                    TransPLInfo c_pl = new TransPLInfo();
-                    c_pl = (TransPLInfo)ContrRealizedPL[t.instrument];
+                    TransPLInfo c_pl = (TransPLInfo)ContrRealizedPL[t.instrument];
                     c_pl.AddTrans(t);
                     ContrRealizedPL[t.instrument] = c_pl;
                     Log("ADD TRANS PL " + t.GetOrder().PL() + " s= " + t.instrument);
@@ -1017,8 +1016,7 @@ namespace OBNOVEX
                         CurPrices[sSymbol] = tickList.Last();
                         foreach (var tick in tickList)
                         {
-                            OECRTData RTData = new OECRTData();
-                            RTData = tick;
+                            OECRTData RTData = tick;
                             OnRTTick(ref RTData);
                         }
                     }
@@ -1382,11 +1380,7 @@ namespace OBNOVEX
 
         public int RequestSymbolList(Int64 TransID, string strSymbol, string strExchange, OECContractType ContrType)
         {
-            int iRet = 0;
-
-            iRet = RES_OK;
-
-            return iRet;
+            return RES_OK;
         }
 
         public int RequestContractList(OECContractData ContractData)
@@ -1762,8 +1756,8 @@ namespace OBNOVEX
                         if (stopTime > hbTime)
                         {
                             stopTime = hbTime;
-                            TimeSpan hb_offs = DateTime.Now - (DateTime)last_hbeat_time;
-                            int hb_offs_secs = (int)hb_offs.Seconds;
+                            TimeSpan hb_offs = DateTime.Now - last_hbeat_time;
+                            int hb_offs_secs = hb_offs.Seconds;
                             stopTime = new DateTime(stopTime.Year, stopTime.Month, stopTime.Day, stopTime.Hour, stopTime.Minute, "S5" == sGranularity ? stopTime.Second : 0).AddSeconds(hb_offs_secs);
                             if (stopTime <= startTime)
                             {
@@ -2302,7 +2296,6 @@ namespace OBNOVEX
         private void CancelRTSubscriptions()
         {
             PosContr.Clear();
-            Hashtable tmp_reqs = (Hashtable)ReqContrsToInstruments.Clone();
             ReqContrsToInstruments.Clear();
             if (rt_symbols.Length > 0)
             {
@@ -2386,8 +2379,7 @@ namespace OBNOVEX
 
         private double GetPrice(double price, int num_digs)
         {
-            double flt_price = _Round(price, num_digs);
-            return flt_price;
+            return _Round(price, num_digs);
         }
 
         private DateTime GetExpDate(string sExp)
@@ -2754,8 +2746,7 @@ namespace OBNOVEX
         private static string GetOrderRequestBody<T>(T order)
         {
             var jsSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            var body = jsSerializer.Serialize(order);
-            return body;
+            return jsSerializer.Serialize(order);
         }
 
         public int CancelOrder(long IntOrderID)
@@ -3377,8 +3368,7 @@ namespace OBNOVEX
         {
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
-            StateEvent = GetOrderState(accountID, order);
+            OECOrderStateEvent StateEvent = GetOrderState(accountID, order);
 
             UpdateLastOrderStateTime(order);
 
@@ -3402,8 +3392,7 @@ namespace OBNOVEX
         {
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
-            StateEvent = GetOrderState(OrderParams, order);
+            OECOrderStateEvent StateEvent = GetOrderState(OrderParams, order);
             if (OECOrderState.OrderSent == StateEvent.m_OrderState)
             {
                 StateEvent.m_OrderState = (OECOrderType.LimitOrder == StateEvent.m_BaseData.m_Type) ? OECOrderState.OrderAccepted : OECOrderState.OrderSent;
@@ -3444,8 +3433,7 @@ namespace OBNOVEX
             }
             ResetOrderPlaceTime();
 
-            OECOrderStateEvent StateEvent = new OECOrderStateEvent();
-            StateEvent = GetOrderState(tr);
+            OECOrderStateEvent StateEvent = GetOrderState(tr);
 
             if (StateEvent.m_BaseData.m_FilledQuantity < StateEvent.m_BaseData.m_TotalQuantity && StateEvent.m_BaseData.m_FilledQuantity > 0)
             {
