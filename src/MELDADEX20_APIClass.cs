@@ -74,7 +74,7 @@ namespace OBNOVEX
         {
             public TransactionHistory()
             {
-                prev_trans_id = -1;
+                prev_trans_id = INVALID_TRANS_ID;
                 trans = new SortedDictionary<long, Transaction_v2>();
             }
             public long prev_trans_id { get; set; }
@@ -617,7 +617,7 @@ namespace OBNOVEX
                 if (c.displayName == strContract)
                 {
                     strInternalName = c.instrument;
-                    iRet = 1;
+                    iRet = RES_OK;
                     break;
                 }
             }
@@ -632,7 +632,7 @@ namespace OBNOVEX
                 if (c.instrument == strInternalName)
                 {
                     strContract = c.displayName;
-                    iRet = 1;
+                    iRet = RES_OK;
                     break;
                 }
             }
@@ -658,7 +658,7 @@ namespace OBNOVEX
         {
             Instrument_v2 c = null;
 
-            if (1 == GetContractByString(strContract, ref c))
+            if (RES_OK == GetContractByString(strContract, ref c))
             {
                 OECContractData ContractData = new OECContractData();
 
@@ -678,7 +678,7 @@ namespace OBNOVEX
                 Log("OnContractStatusFALSE strContract= " + strContract);
                 OnContractStatus(strContract, "", false);
             }
-            return 1;
+            return RES_OK;
         }
 
         private string GetRootByName(string contr_name)
@@ -734,14 +734,14 @@ namespace OBNOVEX
 
             if (!ReqContrsToInstruments.ContainsKey(strContract))
             {
-                return 0;// not found
+                return RES_FAIL;// not found
             }
             try
             {
                 c = (Instrument_v2)ReqContrsToInstruments[strContract];
                 if (c != null)
                 {
-                    iRet = 1;
+                    iRet = RES_OK;
                 }
             }
             catch (Exception) { }
@@ -1131,7 +1131,7 @@ namespace OBNOVEX
                 last_order_hbeat = hbeat;
                 last_order_hbeat_time = DateTime.Now;
                 long last_transID = hbeat.heartbeat.last_trans_id;
-                if (-1 != last_transID && LastTrans.ContainsKey(hbeat.heartbeat.account))
+                if (INVALID_TRANS_ID != last_transID && LastTrans.ContainsKey(hbeat.heartbeat.account))
                 {
                     long prev_last_transID = (long)LastTrans[hbeat.heartbeat.account];
                 }
@@ -1319,7 +1319,7 @@ namespace OBNOVEX
                     else
                     {
                         long prev_trans_id = NeedUpdateAccountTrans[aid].prev_trans_id;
-                        if (-1 != prev_trans_id)
+                        if (INVALID_TRANS_ID != prev_trans_id)
                         {
                             minTransID = prev_trans_id;
                         }
@@ -1508,7 +1508,7 @@ namespace OBNOVEX
             if (RES_OK == GetSymbolInternalName(HistoryRequestParams.m_Contract, ref strInternalName))
             {
                 HTReqs[HistoryRequestParams.m_ID] = HistoryRequestParams;
-                iRet = 1;
+                iRet = RES_OK;
             }
             else
             {
@@ -1766,7 +1766,7 @@ namespace OBNOVEX
                             Log("SubscribeSymbolHT CORRECT_INTERVAL: id= " + HistoryRequestParams.m_ID + " Start= " + startTime + ", Finish= " + stopTime + " PrevStart= " + HistoryRequestParams.m_StartTime + " PrevFinish= " + HistoryRequestParams.m_FinishTime + " HBTime= " + hbTime + " hb_offs_secs= " + hb_offs_secs);
                         }
                     }
-                    if (1 == rest_api.SubscribeSymbolHT(HistoryRequestParams.m_ID, strInternalName, GetAccountID(), sGranularity, startTime, stopTime, candleFmt, dailyAlignment, alignmentTimezone, HistoryCallback))
+                    if (RES_OK == rest_api.SubscribeSymbolHT(HistoryRequestParams.m_ID, strInternalName, GetAccountID(), sGranularity, startTime, stopTime, candleFmt, dailyAlignment, alignmentTimezone, HistoryCallback))
                     {
                         Log("SubscribeSymbolHT: id= " + HistoryRequestParams.m_ID + " strInternalName= " + strInternalName + " AID= " + GetAccountID() + " granularity= " + sGranularity + " start= " + HistoryRequestParams.m_StartTime + " finish= " + HistoryRequestParams.m_FinishTime);
                         StartedHTReqs[id] = HistoryRequestParams;
@@ -2016,7 +2016,7 @@ namespace OBNOVEX
             Log("----> Subscribe " + SubscrInfo.m_Contract + " Type= " + SubscrInfo.m_SubscrType);
             if (IsNoRTContract(SubscrInfo.m_Contract))
             {
-                return 0;
+                return RES_FAIL;
             }
 
             realTimeCalcManager.OnSubscribe(SubscrInfo.m_Contract);
@@ -2229,7 +2229,7 @@ namespace OBNOVEX
                         return;
                     }
                     Log("subscr_task.unsubscribe_symbols= " + subscr_task.unsubscribe_symbols);
-                    if (1 == rest_api.UnsubscribeSymbolRT(GetAccountID(), subscr_task.unsubscribe_symbols))
+                    if (RES_OK == rest_api.UnsubscribeSymbolRT(GetAccountID(), subscr_task.unsubscribe_symbols))
                     {
                         subscr_task.unsubscribe_symbols = "";
                         return;
@@ -2238,7 +2238,7 @@ namespace OBNOVEX
                 if (subscr_task.subscribe_symbols.Length > 0)
                 {
                     Log("subscr_task.subscribe_symbols= " + subscr_task.subscribe_symbols);
-                    if (1 == rest_api.SubscribeSymbolRT(GetAccountID(), subscr_task.subscribe_symbols, PriceCallback, HeartbeatCallback))
+                    if (RES_OK == rest_api.SubscribeSymbolRT(GetAccountID(), subscr_task.subscribe_symbols, PriceCallback, HeartbeatCallback))
                     {
                         subscr_task.subscribe_symbols = "";
                     }
@@ -2525,11 +2525,11 @@ namespace OBNOVEX
             Log("PlaceOrder: Symbol= " + strContract + " Price1= " + OrderParams.m_Price1 + " Price2= " + OrderParams.m_Price2 + " Qty= " + OrderParams.m_Quantity + " IntID= " + OrderParams.m_IntOrderID + " TIF= " + OrderParams.m_AddParams.m_Flags + " Expiry= " + OrderParams.m_AddParams.m_Expiry + " Account= " + OrderParams.m_AddParams.m_Account + " bModify= " + OrderParams.m_bModify);
             if (IsNoRTContract(strContract))
             {
-                return 0;
+                return RES_FAIL;
             }
             if (OECOrderType.StopLimitOrder == OrderParams.m_Type)
             {
-                return 0;
+                return RES_FAIL;
             }
 
             int iRes = 0;
@@ -2540,7 +2540,7 @@ namespace OBNOVEX
             int account = GetAccountIDByAlias(OrderParams.m_AddParams.m_Account);
             if (!IsAccountExist(account))
             {
-                return 0;
+                return RES_FAIL;
             }
 
             string account_name = GetAccountNameByID(account);
@@ -2560,7 +2560,7 @@ namespace OBNOVEX
                 order_params = this.GetOrderRequestBody(strContract, OrderParams, true);
 
                 long br_id = GetBrokerIDByIntID(PrevIntOrderID);
-                if (-1 != br_id)
+                if (INVALID_ORDER_ID != br_id)
                 {
                     ActiveOrderParams[PrevIntOrderID] = new SOrderInfo(strContract, NewOrderParams);
 
@@ -2591,7 +2591,7 @@ namespace OBNOVEX
             if (OrderParams.m_bModify)
             {
                 Log("!!!Modify on Place ID= " + PrevIntOrderID);
-                return 0;
+                return RES_FAIL;
             }
 
             order_params = this.GetOrderRequestBody(strContract, OrderParams);
@@ -2762,7 +2762,7 @@ namespace OBNOVEX
 
                 int account_id = GetAccountID(ref ord_info);
                 Log("CancelOrder ID= " + BrokerID + " account_id= " + account_id);
-                if (-1 != BrokerID)
+                if (INVALID_ORDER_ID != BrokerID)
                 {
                     iRes = RestApi20.Rest20.CancelOrder(GetAccountNameByID(account_id), BrokerID);
                 }
@@ -3330,7 +3330,7 @@ namespace OBNOVEX
             else
             {
                 long IntOrderID = order.GetIntID();
-                if (-1 == IntOrderID)
+                if (INVALID_ORDER_ID == IntOrderID)
                 {
                     IntOrderID = GetIntID32(res.m_BaseData.m_BrokerOrderID);
                 }
@@ -3518,14 +3518,14 @@ namespace OBNOVEX
             {
                 return (long)IntOrderIDToOriginalID[IntOrderID];
             }
-            return -1;
+            return INVALID_ORDER_ID;
         }
 
         private bool UpdateOrderState(long IntOrderID)
         {
             bool res = false;
             long BrokerID = GetBrokerIDByIntID(IntOrderID);
-            if (-1 != BrokerID)
+            if (INVALID_ORDER_ID != BrokerID)
             {
                 SOrderInfo ord_info = GetOrderInfo(IntOrderID);
                 if (ord_info.IsInitailized())
@@ -3611,7 +3611,6 @@ namespace OBNOVEX
 
         public int Initialize(OECConnectParams ConnectParams)
         {
-            int iRet = 0;
             try
             {
                 ServicePointManager.DefaultConnectionLimit = 10;
@@ -3623,8 +3622,7 @@ namespace OBNOVEX
             rest_api.SubscribeLogs(LogCallback);
             ConnParams = ConnectParams;
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
-            iRet = 1;
-            return iRet;
+            return RES_OK;
         }
 
         public int UnInitialize()
@@ -3638,7 +3636,7 @@ namespace OBNOVEX
                 m_LogFile.Close();
                 m_LogFile = null;
             }
-            return 1;
+            return RES_OK;
         }
 
         public int Connect()
@@ -3647,13 +3645,13 @@ namespace OBNOVEX
 
             if (!CheckCreated())
             {
-                return 0;
+                return RES_FAIL;
             }
 
             Log("Connect>>>>-+> bConnecting= " + bConnecting + " CalcStatusLine= " + ConnParams.m_bCalcStatusLine + " AuthDayOfWeek= " + ConnParams.m_AuthDayOfWeek + " AuthTime= " + ConnParams.m_AuthTime);
             if (bConnecting)
             {
-                return 1; //RES_OK
+                return RES_OK;
             }
 
             Log("Connect UnadviseAccounts Start");
@@ -3675,7 +3673,7 @@ namespace OBNOVEX
                 bConnecting = true;
 				if (!CheckAuthorize(bDemoMode))
                 {
-					return 0;
+					return RES_FAIL;
 				}
 
 				Log(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>> Logon_20 START  bDemoMode= " + bDemoMode);
@@ -3689,7 +3687,7 @@ namespace OBNOVEX
                 Log(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>> Logon FINISH");
 
                 nRes = IsConnected();
-                if (1 == nRes)
+                if (RES_OK == nRes)
                 {
                     UpdateHeartbeatTime();
                     bNeedSendConnected = true;
@@ -3765,7 +3763,7 @@ namespace OBNOVEX
 
             Log("After WaitForPendingFinalizers");
             Log("Disconnect Finish");
-            return 1;
+            return RES_OK;
         }
 
         private static string RegPath
