@@ -7,8 +7,8 @@ using Xunit;
 
 namespace MELDADEX20.Tests
 {
-    // One test a job of shared/PLAN.md, through the plug-in as the platform joins it.
-    public class JobTests
+    // The plug-in's work, one part a test, through the plug-in as the platform joins it.
+    public class PluginTests
     {
         private const double EPS = 1e-9;
 
